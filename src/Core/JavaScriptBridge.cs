@@ -7,7 +7,7 @@ using Microsoft.WindowsAPICodePack.Shell;
 using Lantetia.UI;
 using CefSharp;
 using RestSharp;
-using RestSharp.Serializers;
+using RestSharp.Serialization.Json;
 using Lantetia.Helpers;
 
 namespace Lantetia.Core

@@ -9,7 +9,7 @@ using System.Timers;
 using System.Windows.Forms;
 using Lantetia.Helpers;
 using RestSharp;
-using RestSharp.Serializers;
+using RestSharp.Serialization.Json;
 using Timer = System.Timers.Timer;
 
 namespace Lantetia.Core

@@ -10,7 +10,7 @@ using CefSharp;
 using CefSharp.WinForms;
 using Lantetia.Core;
 using Lantetia.Helpers;
-using RestSharp.Serializers;
+using RestSharp.Serialization.Json;
 
 namespace Lantetia.UI
 {
