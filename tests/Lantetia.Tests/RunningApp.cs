@@ -10,14 +10,15 @@ namespace Lantetia.Tests
 {
     /// <summary>
     /// Lantetia.exe beside the tests, started once as Mono starts it (its command line set to
-    /// Lantetia.exe), on a user profile of its own.
+    /// Lantetia.exe), on a user profile and registry of its own. What the browser stand-in is given
+    /// to run is read from standard output.
     /// </summary>
     public sealed class RunningApp : IDisposable
     {
-        public static readonly string Directory = Path.GetDirectoryName(typeof(RunningApp).Assembly.Location);
+        public static readonly string AppFolder = Path.GetDirectoryName(typeof(RunningApp).Assembly.Location);
         public static readonly string Profile = Path.Combine(Path.GetTempPath(), "lantetia-tests-" + Guid.NewGuid().ToString("N"));
-        public static readonly string Log = Path.GetFullPath(Path.Combine(Directory, "../Lantetia Log.txt"));
-
+        private static readonly StringWriter Output = new StringWriter();
+        private static long _logStart;
         private readonly Thread _thread;
 
         [DllImport("__Internal")]
@@ -31,14 +32,40 @@ namespace Lantetia.Tests
                 .SetValue(null, Path.Combine(Profile, "registry"));
             Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Profile, "Roaming"));
             Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Profile, "Local"));
-            Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(Directory, "../../../../../stubs/bin")) + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppFolder, "../../../../../stubs/bin")) + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Console.SetOut(TextWriter.Synchronized(Output));
+            var log = new FileInfo(Path.Combine(AppFolder, "../Lantetia Log.txt"));
+            _logStart = log.Exists ? log.Length : 0;
 
-            mono_runtime_set_main_args(1, new[] { Path.Combine(Directory, "Lantetia.exe") });
+            mono_runtime_set_main_args(1, new[] { Path.Combine(AppFolder, "Lantetia.exe") });
             var main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             _thread = new Thread(() => main.Invoke(null, null));
             _thread.SetApartmentState(ApartmentState.STA);
             _thread.Start();
-            Wait(() => Program.IconController != null && Program.IconController.NotifyIcon != null, 30);
+            Wait(() => Program.MainFlyout != null && Program.IconController.NotifyIcon != null, 30);
+        }
+
+        /// <summary>
+        /// The scripts the flyout ran, and all else written to standard output.
+        /// </summary>
+        public static string Scripts
+        {
+            get { lock (Output) return Output.ToString(); }
+        }
+
+        /// <summary>
+        /// The log written since the app started.
+        /// </summary>
+        public static string Log
+        {
+            get
+            {
+                using (var stream = new FileStream(Path.Combine(AppFolder, "../Lantetia Log.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    stream.Position = _logStart;
+                    return new StreamReader(stream).ReadToEnd();
+                }
+            }
         }
 
         public static void Wait(Func<bool> condition, int seconds = 10)
@@ -51,6 +78,11 @@ namespace Lantetia.Tests
             }
         }
 
+        public static void WaitForLog(string text, int seconds = 10)
+        {
+            Wait(() => Log.Contains(text), seconds);
+        }
+
         public static T OnUi<T>(Func<T> func)
         {
             return (T) Program.MainFlyout.Invoke(func);
@@ -59,6 +91,20 @@ namespace Lantetia.Tests
         public static void OnUi(MethodInvoker action)
         {
             Program.MainFlyout.Invoke(action);
+        }
+
+        public static object Get(object target, string field)
+        {
+            var type = target as Type ?? target.GetType();
+            return type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                .GetValue(target is Type ? null : target);
+        }
+
+        public static object Call(object target, string method, params object[] args)
+        {
+            var type = target as Type ?? target.GetType();
+            return type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                .Invoke(target is Type ? null : target, args);
         }
 
         public void Dispose()

@@ -15,6 +15,8 @@ function drop(items) {
         if (item.type === 'file' && fs.existsSync(item.path)) {
             line += ` ${fs.statSync(item.path).size} bytes`;
         }
+        if (item.screenshot) line += ' screenshot';
+        if (item.generated) line += ' generated';
         console.log(line);
     }
 }
