@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -81,6 +82,18 @@ namespace Lantetia.Tests
         public static void WaitForLog(string text, int seconds = 10)
         {
             Wait(() => Log.Contains(text), seconds);
+        }
+
+        /// <summary>
+        /// Runs the action and waits for one more log line holding the text; returns that line.
+        /// </summary>
+        public static string WaitForMore(string text, Action action, int seconds = 10)
+        {
+            Func<string[]> lines = () => Log.Split('\n').Where(l => l.Contains(text)).ToArray();
+            var before = lines().Length;
+            action();
+            Wait(() => lines().Length > before, seconds);
+            return lines()[before];
         }
 
         public static T OnUi<T>(Func<T> func)
