@@ -10,6 +10,7 @@ using CefSharp;
 using CefSharp.WinForms;
 using Lantetia.Core;
 using Lantetia.Helpers;
+using RestSharp;
 using RestSharp.Serialization.Json;
 
 namespace Lantetia.UI
@@ -149,8 +150,9 @@ namespace Lantetia.UI
         /// </summary>
         public void NotificationClicked(string data)
         {
-            var serializer = new JsonSerializer();
-            data = serializer.Serialize(data);
+            // RestSharp's JsonSerializer hands on a string that looks like JSON unquoted, so the
+            // string is serialized by its SimpleJson directly.
+            data = SimpleJson.SerializeObject(data);
             _webView.ExecuteScript(@"(function() {
                 var evt = document.createEvent('Events');
                 evt.initEvent('lantetianotificationactivate', true, true);
