@@ -81,7 +81,7 @@ namespace Lantetia.UI
             AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
             AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
             BackColor = System.Drawing.SystemColors.Info;
-            ClientSize = new System.Drawing.Size(180, 40);
+            ClientSize = new System.Drawing.Size(200, 40);
             Controls.Add(pictureBox);
             Controls.Add(hintLabel);
             FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;

@@ -120,10 +120,14 @@ namespace Lantetia.Tests
                 .Invoke(target is Type ? null : target, args);
         }
 
+        /// <summary>
+        /// The page's quit() ends the program and its helper (job J5).
+        /// </summary>
         public void Dispose()
         {
-            OnUi(Application.Exit);
-            _thread.Join(10000);
+            var helper = (System.Diagnostics.Process) Get(Program.NodeProcess, "_process");
+            Program.JavaScriptBridge.quit();
+            Assert.True(_thread.Join(10000) && helper.WaitForExit(5000), "quit() left the program or its helper running");
         }
     }
 
