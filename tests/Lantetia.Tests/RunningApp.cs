@@ -34,13 +34,17 @@ namespace Lantetia.Tests
             Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Profile, "Roaming"));
             Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Profile, "Local"));
             Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppFolder, "../../../../../stubs/bin")) + ":" + Environment.GetEnvironmentVariable("PATH"));
+            foreach (var proxy in new[] { "http_proxy", "https_proxy", "HTTP_PROXY", "HTTPS_PROXY" })
+            {
+                Environment.SetEnvironmentVariable(proxy, null);
+            }
             Console.SetOut(TextWriter.Synchronized(Output));
             var log = new FileInfo(Path.Combine(AppFolder, "../Lantetia Log.txt"));
             _logStart = log.Exists ? log.Length : 0;
 
             mono_runtime_set_main_args(1, new[] { Path.Combine(AppFolder, "Lantetia.exe") });
             var main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-            _thread = new Thread(() => main.Invoke(null, null));
+            _thread = new Thread(() => main.Invoke(null, null)) { IsBackground = true };
             _thread.SetApartmentState(ApartmentState.STA);
             _thread.Start();
             Wait(() => Program.MainFlyout != null && Program.IconController.NotifyIcon != null, 30);
