@@ -76,7 +76,12 @@ namespace Lantetia.Core
                 url.StartsWith("https://") ||
 			    url.StartsWith("file://")) {
 
-	            Process.Start(url);
+				// The page may not run local programs, so a file address is shown selected in its
+				// folder rather than opened.
+				if (url.StartsWith("file://"))
+					Process.Start("explorer.exe", "/select,\"" + new Uri(url).LocalPath + "\"");
+				else
+					Process.Start(url);
 			}
 		}
 
@@ -177,8 +182,11 @@ namespace Lantetia.Core
 		public void paste()
 		{
             LogHelper.Debug("JavaScriptBridge: paste()");
-			IDataObject dataObj = Clipboard.GetDataObject();
-			NodeProcess.DropFromDataObject( dataObj, "paste");
+			// The clipboard needs the STA UI thread, as in copy.
+			Program.MainFlyout.Invoke( new MethodInvoker(()=> {
+				IDataObject dataObj = Clipboard.GetDataObject();
+				NodeProcess.DropFromDataObject( dataObj, "paste");
+			}));
 		}
 
 		public void filepicker()

@@ -98,6 +98,7 @@ namespace Lantetia.Core
                 // pixel data.
                 var path = GetTempFile("png");
                 bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+                bitmap.Dispose();
                 Drop(new[] { path }, source, "file", screenshot);
                 return;
             }
@@ -207,12 +208,15 @@ namespace Lantetia.Core
             try
             {
                 // This runs on a thread-pool thread. The restart is marshalled to the UI thread so
-                // that Start never runs in parallel with other UI-thread work on _process.
+                // that Start never runs in parallel with other UI-thread work on _process. The
+                // timer is stopped until that restart has run, so only one is queued.
                 if (_process.HasExited)
                 {
+                    _pingTimer.Stop();
                     Program.MainFlyout.BeginInvoke((MethodInvoker)delegate
                     {
                        Start();           
+                       _pingTimer.Start();
                     });
                 }
                 else
@@ -266,6 +270,10 @@ namespace Lantetia.Core
         private void CreateNodeProcess()
         {
             LogHelper.Debug("Creating Lantetia node process", null, LogLocation.Local);
+            if (_process != null)
+            {
+                _process.Dispose();
+            }
             _process = new Process
             {
                 StartInfo =
@@ -349,6 +357,7 @@ namespace Lantetia.Core
                 WriteCertificate(cafile, cert);
                 count++;
             }
+            root.Close();
             File.WriteAllText(Path.Combine(_appDataLantetia, "ca.pem"), cafile.ToString());
         }
 
@@ -372,6 +381,10 @@ namespace Lantetia.Core
             LogHelper.Debug("Starting Lantetia node process", null, LogLocation.Local);
             // A new semaphore with count 0 and maximum 1 is created on each start. WaitUntilReady
             // therefore blocks until this helper prints READY, not an earlier one.
+            if (_waitSemaphore != null)
+            {
+                _waitSemaphore.Dispose();
+            }
             _waitSemaphore = new System.Threading.Semaphore(0, 1);
             _process.Start();
             _process.BeginErrorReadLine();
@@ -453,8 +466,9 @@ namespace Lantetia.Core
             {
                 return;
             }
-            // This kills the helper only if it is still running. In DevMode _process is null,
-            // hence the early return.
+            // The ping timer is stopped first so it can't restart the helper. This kills the helper
+            // only if it is still running. In DevMode _process is null, hence the early return.
+            _pingTimer.Dispose();
             if (!_process.HasExited)
             {
                 LogHelper.Debug("Terminating node process", null, LogLocation.Local);

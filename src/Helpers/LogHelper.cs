@@ -83,9 +83,9 @@ namespace Lantetia.Helpers
                 try
                 {
                     // The timestamp is Unix time in seconds with five decimals, for example
-                    // 1700000000.12345.
+                    // 1700000000.12345. Data, when given, follows the message as JSON.
                     _log.WriteLine("Thread {0}: {1} - [{2}] {3}", Thread.CurrentThread.ManagedThreadId, ((now - unixStart).TotalMilliseconds/1000).ToString(".00000"), severity,
-                    message);
+                    data == null ? message : message + " " + SimpleJson.SerializeObject(data));
                     _log.Flush();
                 }
                 catch {}

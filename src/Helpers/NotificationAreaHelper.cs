@@ -38,6 +38,7 @@ namespace Lantetia.Helpers
             var iconStreams = (byte[])registryKey.GetValue("IconStreams");
             if (iconStreams == null)
             {
+                registryKey.Close();
                 return;
             }
 
@@ -89,6 +90,7 @@ namespace Lantetia.Helpers
                 var appDir = Path.GetDirectoryName(Application.ExecutablePath);
                 if (appDir == null)
                 {
+                    registryKey.Close();
                     return;
                 }
                 var resourcePath = Path.Combine(appDir, "Resources\\NotificationArea.bin");

@@ -20,9 +20,10 @@ namespace Lantetia.Helpers
 
                 try
                 {
-                    // A string containing ';' is treated as a per-scheme list like
-                    // "http=h:80;https=h:443". Entries without exactly one '=' are skipped.
-                    if (config.Proxy.IndexOf(';') != -1)
+                    // A string containing ';' or '=' is treated as a per-scheme list like
+                    // "http=h:80;https=h:443" or "http=h:80". Entries without exactly one '=' are
+                    // skipped.
+                    if (config.Proxy.IndexOf(';') != -1 || config.Proxy.IndexOf('=') != -1)
                     {
                         var parts = config.Proxy.Split(';');
                         return parts.SelectMany(p =>

@@ -46,8 +46,9 @@ namespace Lantetia.Helpers
 			var shell = ShellFile.FromFilePath(path);
 			Bitmap bitmap;
 			// Image types use the extra large shell thumbnail, others the large one. Extension
-			// checks are case-sensitive.
-			if (path.EndsWith(".jpeg") || path.EndsWith(".jpg") || path.EndsWith(".png") || path.EndsWith(".gif") || path.EndsWith(".bmp"))
+			// checks ignore case.
+			var lowerPath = path.ToLowerInvariant();
+			if (lowerPath.EndsWith(".jpeg") || lowerPath.EndsWith(".jpg") || lowerPath.EndsWith(".png") || lowerPath.EndsWith(".gif") || lowerPath.EndsWith(".bmp"))
 			{
 				bitmap = shell.Thumbnail.ExtraLargeBitmap;
 			}
@@ -55,6 +56,7 @@ namespace Lantetia.Helpers
 			{
 				bitmap = shell.Thumbnail.LargeBitmap;
 			}
+			shell.Dispose();
 
 			// max size is 512px
 			if (bitmap.Width > 512 || bitmap.Height > 512)
@@ -73,10 +75,12 @@ namespace Lantetia.Helpers
 					size.Width = (int)(bitmap.Width * 512L / bitmap.Height);
 				}
 				
-				bitmap = new Bitmap(bitmap, size);
+				var resized = new Bitmap(bitmap, size);
+				bitmap.Dispose();
+				bitmap = resized;
 			}
 			
-			if (path.EndsWith(".jpg") || path.EndsWith(".jpeg"))
+			if (lowerPath.EndsWith(".jpg") || lowerPath.EndsWith(".jpeg"))
 			{
 				var filename = GetTempFile("jpg");
 				var codec = GetEncoder(ImageFormat.Jpeg);
@@ -84,12 +88,14 @@ namespace Lantetia.Helpers
 				// JPEG sources are re-encoded at quality 35 to keep the upload small.
 				encoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, 35L);
 				bitmap.Save(filename, codec, encoderParameters);
+				bitmap.Dispose();
 				return filename;
 			}
 			else
 			{
 				var filename = GetTempFile("png");
 				bitmap.Save(filename, ImageFormat.Png);
+				bitmap.Dispose();
 				return filename;
 			}
 		}
@@ -105,7 +111,8 @@ namespace Lantetia.Helpers
 
 			string filename;
 
-			if (path.EndsWith(".jpeg") || path.EndsWith(".jpg") || path.EndsWith(".png") || path.EndsWith(".gif") || path.EndsWith(".bmp"))
+			var lowerPath = path.ToLowerInvariant();
+			if (lowerPath.EndsWith(".jpeg") || lowerPath.EndsWith(".jpg") || lowerPath.EndsWith(".png") || lowerPath.EndsWith(".gif") || lowerPath.EndsWith(".bmp"))
 			{
 				try
 				{
@@ -126,21 +133,25 @@ namespace Lantetia.Helpers
 							size.Width = (int)(image.Width * 512L / image.Height);
 						}
 
-						image = new Bitmap(image, size);
+						var resized = new Bitmap(image, size);
+						image.Dispose();
+						image = resized;
 					}
 
-					if (path.EndsWith(".jpg") || path.EndsWith(".jpeg"))
+					if (lowerPath.EndsWith(".jpg") || lowerPath.EndsWith(".jpeg"))
 					{
 						filename = GetTempFile("jpg");
 						var codec = GetEncoder(ImageFormat.Jpeg);
 						var encoderParameters = new EncoderParameters(1);
 						encoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, 35L);
 						image.Save(filename, codec, encoderParameters);
+						image.Dispose();
 						return filename;
 					}
 
 					filename = GetTempFile("png");
 					image.Save(filename, ImageFormat.Png);
+					image.Dispose();
 					return filename;
 				}
 				catch
@@ -158,9 +169,12 @@ namespace Lantetia.Helpers
 				var graphics = Graphics.FromImage(bitmap);
 				graphics.Clear(Color.Transparent);
 				graphics.DrawIcon(icon, 0, 0);
+				graphics.Dispose();
+				icon.Dispose();
 
 				filename = GetTempFile("png");
 				bitmap.Save(filename, ImageFormat.Png);
+				bitmap.Dispose();
 				return filename;
 			}
 

@@ -179,9 +179,15 @@ namespace Lantetia.Helpers
 		}
 		public static void Kill()
 		{
-			if (_process != null)
+			// The Exited handler may clear the field, and the downloader end, at any moment.
+			var process = _process;
+			if (process != null)
 			{
-				_process.Kill();
+				try
+				{
+					process.Kill();
+				}
+				catch (InvalidOperationException) {}
 				_process = null;
 			}
 		}

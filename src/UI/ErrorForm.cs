@@ -92,7 +92,8 @@ namespace Lantetia.UI
         {
             // GDI+ substitutes another family when the name is not installed, so a differing Name
             // means the font is missing.
-            return new Font(name, 9).Name == name;
+            using (var font = new Font(name, 9))
+                return font.Name == name;
         }
 
         private void AppendText(RichTextBox box, Color color, Font font, string text)
@@ -114,13 +115,16 @@ namespace Lantetia.UI
         {
             // The icon bitmap scales with DPI; at 144 DPI the scale is 1.5 and the bitmap is
             // 48x48.
-            double scale = (CreateGraphics().DpiX / 96d);
+            double scale;
+            using (var graphics = CreateGraphics())
+                scale = (graphics.DpiX / 96d);
 
             var bm = new Bitmap((int)(32 * scale), (int)(32 * scale), PixelFormat.Format32bppArgb);
             Graphics bmg = Graphics.FromImage(bm);
             bmg.Clear(Color.Transparent);
 
             bmg.DrawIcon(Resources.Icon, new Rectangle(0, 0, bm.Width, bm.Height));
+            bmg.Dispose();
             pictureBox.Image = bm;
 
             closeButton.Font = _normal;
@@ -192,6 +196,11 @@ namespace Lantetia.UI
                 components.Dispose();
             }
             base.Dispose(disposing);
+            if (disposing)
+            {
+                _large.Dispose();
+                _normal.Dispose();
+            }
         }
 
         private void InitializeComponent()

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Timers;
@@ -157,7 +158,8 @@ namespace Lantetia.UI
 			_notifyIcon.NotifyIcon.BalloonTipClicked += NotifyIcon_BalloonTipClicked;
 			_notifyIcon.NotifyIcon.Visible = true;
 
-			_animationTimer = new System.Timers.Timer(30);
+			// Ticks run on the UI thread, which owns the tray icon and the drag fields.
+			_animationTimer = new System.Timers.Timer(30) { SynchronizingObject = Program.MainFlyout };
 			_animationTimer.Elapsed += animationTimer_Elapsed;
 			_animationTimer.Start();
 
@@ -396,11 +398,13 @@ namespace Lantetia.UI
 
 			Bitmap normal = new Bitmap(size, size);
 			Graphics gn = Graphics.FromImage(normal);
-			gn.DrawIcon(new Icon(Resources.lantetia_notify, size, size), new Rectangle(0, 0, size, size));
+			using (Icon icon = new Icon(Resources.lantetia_notify, size, size))
+				gn.DrawIcon(icon, new Rectangle(0, 0, size, size));
 
 			Bitmap hover = new Bitmap(size, size);
 			Graphics gh = Graphics.FromImage(hover);
-			gh.DrawIcon(new Icon(Resources.lantetia_notify_hover, size, size), new Rectangle(0, 0, size, size));
+			using (Icon icon = new Icon(Resources.lantetia_notify_hover, size, size))
+				gh.DrawIcon(icon, new Rectangle(0, 0, size, size));
 
 			Brush normalBrush = new TextureBrush(normal, new Rectangle(0, 0, size, size));
 			Brush hoverBrush = new TextureBrush(hover, new Rectangle(0, 0, size, size), glow);
@@ -415,7 +419,8 @@ namespace Lantetia.UI
 
 					if (_autoUploadPaused)
 					{
-						g.DrawIcon(new Icon(Resources.warning_blue, new Size(size,size)), new Rectangle(0, 0, size, size));
+						using (Icon icon = new Icon(Resources.warning_blue, new Size(size,size)))
+							g.DrawIcon(icon, new Rectangle(0, 0, size, size));
 					}
 
 					_notifyIcon.Icon = Icon.FromHandle(output.GetHicon());
@@ -428,7 +433,8 @@ namespace Lantetia.UI
 					g.FillRectangle(normalBrush, -0.5f, -0.5f, size, size);
 					g.FillRectangle(hoverBrush, -0.5f, -0.5f, size, size);
 
-					g.DrawIcon(new Icon(Resources.warning, new Size(size, size)), new Rectangle(0, 0, size, size));
+					using (Icon icon = new Icon(Resources.warning, new Size(size, size)))
+						g.DrawIcon(icon, new Rectangle(0, 0, size, size));
 				
 					_notifyIcon.Icon = Icon.FromHandle(output.GetHicon());
 
@@ -443,7 +449,8 @@ namespace Lantetia.UI
 					// making it stronger than a single draw.
 					for (int i = 0; i < 6; i++)
 					{
-						g.DrawIcon(new Icon(Resources.warning_blue, new Size(size, size)), new Rectangle(0, 0, size, size));
+						using (Icon icon = new Icon(Resources.warning_blue, new Size(size, size)))
+							g.DrawIcon(icon, new Rectangle(0, 0, size, size));
 					}
 
 					_notifyIcon.Icon = Icon.FromHandle(output.GetHicon());
@@ -452,7 +459,27 @@ namespace Lantetia.UI
 					_animationTimer.Stop();
 					break;
 			}
+
+			normalBrush.Dispose();
+			hoverBrush.Dispose();
+			grey.Dispose();
+			glow.Dispose();
+			gn.Dispose();
+			gh.Dispose();
+			g.Dispose();
+			normal.Dispose();
+			hover.Dispose();
+			output.Dispose();
+			// The tray keeps its own copy of the icon, so the handle of the one just replaced is freed.
+			if (_iconHandle != IntPtr.Zero)
+				DestroyIcon(_iconHandle);
+			_iconHandle = _notifyIcon.Icon.Handle;
 		}
+
+		private IntPtr _iconHandle;
+
+		[DllImport("user32.dll")]
+		private static extern bool DestroyIcon(IntPtr handle);
 		#endregion
 
 		#region IDisposable Members

@@ -142,6 +142,7 @@ namespace Lantetia.UI
             {
                 NodeProcess.Drop(dialog.FileNames, "filepicker", "file", false, false, false);
             }
+            dialog.Dispose();
         }
 
         /// <summary>
@@ -304,7 +305,8 @@ namespace Lantetia.UI
             get
             {
                 // 96 DPI is scale 1.0. For example, 144 DPI gives 1.5.
-                return (double) CreateGraphics().DpiX/96.0;
+                using (var graphics = CreateGraphics())
+                    return (double) graphics.DpiX/96.0;
             }
         }
 
@@ -318,7 +320,7 @@ namespace Lantetia.UI
             var ratio = DevicePixelRatio;
             try
             {
-                var width = ((int)_webView.EvaluateScript(@"(function() {
+                var width = Convert.ToDouble(_webView.EvaluateScript(@"(function() {
                     if (window.document && document.body) {
                         var bounding = document.body.getBoundingClientRect();
                         if (bounding) {
@@ -330,7 +332,7 @@ namespace Lantetia.UI
                         return 0;
                     }
                 })()", TimeSpan.FromMilliseconds (300))) * ratio;
-                var height = ((int)_webView.EvaluateScript(@"(function() {
+                var height = Convert.ToDouble(_webView.EvaluateScript(@"(function() {
                     if (window.document && document.body) {
                         var bounding = document.body.getBoundingClientRect();
                         if (bounding) {
@@ -377,7 +379,9 @@ namespace Lantetia.UI
         /// </summary>
         public void SizeTo(int width, int height)
         {
-            var pixels = CreateGraphics().DpiX / 96.0;
+            double pixels;
+            using (var graphics = CreateGraphics())
+                pixels = graphics.DpiX / 96.0;
             if (Visible)
             {
                 ClientSize = new Size((int)(width * pixels), (int)(height * pixels));
@@ -539,7 +543,9 @@ namespace Lantetia.UI
         {
             // The invariant culture keeps a '.' decimal point, so 1.25 doesn't reach the script as
             // "1,25", which would break the expression.
-            var cratio = (CreateGraphics().DpiX/96.0).ToString(CultureInfo.InvariantCulture);
+            string cratio;
+            using (var graphics = CreateGraphics())
+                cratio = (graphics.DpiX/96.0).ToString(CultureInfo.InvariantCulture);
             _webView.ExecuteScript(@"(function(){
                 document.body.parentNode.className += ' hidpi'; 
                 document.body.parentNode.style.zoom = " + cratio + @";

@@ -5,7 +5,7 @@ using System.Drawing;
 
 namespace Microsoft.WindowsAPICodePack.Shell
 {
-    public class ShellFile
+    public class ShellFile : IDisposable
     {
         private ShellFile(string path)
         {
@@ -18,6 +18,10 @@ namespace Microsoft.WindowsAPICodePack.Shell
         }
 
         public ShellThumbnail Thumbnail { get; private set; }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class ShellThumbnail

@@ -1,5 +1,7 @@
-/* Stand-in for the user32.dll keyboard hook functions, built into libuser32.so. The keyboard is a
-   device that is not here: the hook is kept, but no key events reach it. */
+/* Stand-in for the user32.dll keyboard hook functions and DestroyIcon, built into libuser32.so. The
+   keyboard is a device that is not here: the hook is kept, but no key events reach it. Under Mono an
+   icon handle is a libgdiplus image, which DestroyIcon frees. */
+#include <dlfcn.h>
 #include <stddef.h>
 
 typedef void *(*HOOKPROC)(int code, void *wParam, void *lParam);
@@ -24,4 +26,10 @@ int UnhookWindowsHookEx(void *hook)
 void *CallNextHookEx(void *hook, int code, void *wParam, void *lParam)
 {
     return NULL;
+}
+
+int DestroyIcon(void *icon)
+{
+    int (*dispose)(void *) = (int (*)(void *)) dlsym(dlopen("libgdiplus.so.0", RTLD_LAZY), "GdipDisposeImage");
+    return dispose != NULL && dispose(icon) == 0;
 }

@@ -1,7 +1,8 @@
 /* Stand-in for winhttp.dll's WinHttpGetIEProxyConfigForCurrentUser, built into libwinhttp.so.
    The user's proxy here is the http_proxy and https_proxy environment variables (or in capitals):
    one value for both gives "host:port", two different values "http=host:port;https=host:port",
-   none leaves the proxy empty. Strings are UTF-16, freed by the kernel32 stand-in's GlobalFree. */
+   one alone "http=host:port" or "https=host:port", none leaves the proxy empty. Strings are UTF-16,
+   freed by the kernel32 stand-in's GlobalFree. */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -62,9 +63,13 @@ int WinHttpGetIEProxyConfigForCurrentUser(WINHTTP_CURRENT_USER_IE_PROXY_CONFIG *
         append(proxy, "http=", http);
         append(proxy, ";https=", https);
     }
+    else if (http && https)
+    {
+        append(proxy, "", http);
+    }
     else
     {
-        append(proxy, "", http ? http : https);
+        append(proxy, http ? "http=" : "https=", http ? http : https);
     }
     config->lpszProxy = to_utf16(proxy);
     free(proxy);

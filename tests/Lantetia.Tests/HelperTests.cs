@@ -54,7 +54,7 @@ namespace Lantetia.Tests
         public void ProxyOfTheUserIsListedForEachScheme()
         {
             Assert.Equal("[{\"url\":\"http://proxy.test:3128\",\"scheme\":\"http\"},{\"url\":\"http://proxy.test:3128\",\"scheme\":\"https\"},{\"url\":\"ftp://proxy.test:3128\",\"scheme\":\"ftp\"}]",
-                Proxy("http://proxy.test:3128/", null));
+                Proxy("http://proxy.test:3128/", "proxy.test:3128"));
         }
 
         [Fact]
@@ -62,6 +62,7 @@ namespace Lantetia.Tests
         {
             Assert.Equal("[{\"url\":\"http://plain.test:80\",\"scheme\":\"http\"},{\"url\":\"http://secure.test:443\",\"scheme\":\"https\"}]",
                 Proxy("plain.test:80", "secure.test:443"));
+            Assert.Equal("[{\"url\":\"http://plain.test:80\",\"scheme\":\"http\"}]", Proxy("plain.test:80", null));
             Assert.Equal("[]", Proxy(null, null));
         }
 
