@@ -357,7 +357,6 @@ namespace Lantetia.Core
                 WriteCertificate(cafile, cert);
                 count++;
             }
-            root.Close();
             File.WriteAllText(Path.Combine(_appDataLantetia, "ca.pem"), cafile.ToString());
         }
 
