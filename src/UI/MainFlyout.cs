@@ -379,9 +379,7 @@ namespace Lantetia.UI
         /// </summary>
         public void SizeTo(int width, int height)
         {
-            double pixels;
-            using (var graphics = CreateGraphics())
-                pixels = graphics.DpiX / 96.0;
+            var pixels = DevicePixelRatio;
             if (Visible)
             {
                 ClientSize = new Size((int)(width * pixels), (int)(height * pixels));
@@ -543,9 +541,7 @@ namespace Lantetia.UI
         {
             // The invariant culture keeps a '.' decimal point, so 1.25 doesn't reach the script as
             // "1,25", which would break the expression.
-            string cratio;
-            using (var graphics = CreateGraphics())
-                cratio = (graphics.DpiX/96.0).ToString(CultureInfo.InvariantCulture);
+            var cratio = DevicePixelRatio.ToString(CultureInfo.InvariantCulture);
             _webView.ExecuteScript(@"(function(){
                 document.body.parentNode.className += ' hidpi'; 
                 document.body.parentNode.style.zoom = " + cratio + @";
