@@ -162,12 +162,12 @@ namespace Lantetia.Helpers
 
 			LogHelper.Debug("Starting UpdateHelper");
 
-			var localAppData = Environment.GetEnvironmentVariable("APPDATA") ?? "";
+			var roamingAppData = Environment.GetEnvironmentVariable("APPDATA") ?? "";
 			// Either folder counts as an install location with the download feature.
-			var roamingAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA") ?? localAppData;
+			var localAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA") ?? roamingAppData;
 
 			// this exe is not in appdata -> not installed with download feature (administrative)
-			if (!Application.ExecutablePath.StartsWith(localAppData) && !Application.ExecutablePath.StartsWith(roamingAppData))
+			if (!Application.ExecutablePath.StartsWith(roamingAppData) && !Application.ExecutablePath.StartsWith(localAppData))
 			{
 				return;
 			}

@@ -347,10 +347,10 @@ namespace Lantetia.UI
 			{
 				// The value written is the inverse of the current setting, so when it is true,
 				// streaming has just been paused and the "Off" notice is shown.
-				bool autoUpload = !ConfigHelper.AutoUploadPaused;
-				ConfigHelper.AutoUploadPaused = autoUpload;
+				bool paused = !ConfigHelper.AutoUploadPaused;
+				ConfigHelper.AutoUploadPaused = paused;
 
-				if (autoUpload)
+				if (paused)
 				{
 					Notify("Auto-stream Screen Captures Off", "Screen captures will not be streamed to Lantetia", "autouploadpaused");
 					LogHelper.Info("autoupload pause", null, LogLocation.LocalAndRemote);

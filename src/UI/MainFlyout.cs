@@ -218,15 +218,15 @@ namespace Lantetia.UI
             {
                 // if there is some way to determine if the notifyicon is placed in the "notification space" thing, then we could move ourselves 
                 // to the other place on the screen...
-                var location2 = location.Value;
+                var point = location.Value;
                 var screen = SystemInformation.WorkingArea;
 
                 // The form is centred on the icon, then clamped to the working area. The
                 // right-edge check follows the left one, so a form wider than the area lines up on
                 // the right. Example: icon (1900,1050), form 300x400, area 1920x1040, padding 8: x
                 // 1750 becomes 1612, y 850 becomes 632.
-                var x = (location2.X - Width/2);
-                var y = (location2.Y - Height/2);
+                var x = (point.X - Width/2);
+                var y = (point.Y - Height/2);
 
                 if (x < screen.Left)
                 {
@@ -379,13 +379,13 @@ namespace Lantetia.UI
         /// </summary>
         public void SizeTo(int width, int height)
         {
-            var pixels = DevicePixelRatio;
+            var ratio = DevicePixelRatio;
             if (Visible)
             {
-                ClientSize = new Size((int)(width * pixels), (int)(height * pixels));
+                ClientSize = new Size((int)(width * ratio), (int)(height * ratio));
                 Reposition();
             }
-            _lastSize = new Size((int) (width*pixels), (int) (height*pixels));
+            _lastSize = new Size((int) (width*ratio), (int) (height*ratio));
         }
 
         public DateTime HideTime { get; private set; }
