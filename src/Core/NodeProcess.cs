@@ -241,7 +241,7 @@ namespace Lantetia.Core
         {
             KillExistingNodeProcesses();
             CreateNodeProcess();
-            SetupEnviromentVariables();
+            SetupEnvironmentVariables();
             SetupRootCAs();
             SetupEvents();
             StartProcess();
@@ -292,7 +292,7 @@ namespace Lantetia.Core
             };
         }
 
-        private void SetupEnviromentVariables()
+        private void SetupEnvironmentVariables()
         {
             LogHelper.Debug("Setting up environment variables", null, LogLocation.Local);
             _process.StartInfo.EnvironmentVariables["NODE_PATH"] = "lib";
@@ -300,7 +300,7 @@ namespace Lantetia.Core
             _process.StartInfo.EnvironmentVariables["LANTETIA_VERSION"] = ConfigHelper.FullVersionString;
             SetupLantetiaAppDataEnvironmentVariable();
             SetupLantetiaProxyEnvironmentVariable();
-            SetupDebugEnviromentVariable();
+            SetupDebugEnvironmentVariable();
         }
 
         private void SetupLantetiaProxyEnvironmentVariable()
@@ -360,7 +360,7 @@ namespace Lantetia.Core
             File.WriteAllText(Path.Combine(_appDataLantetia, "ca.pem"), cafile.ToString());
         }
 
-        private void SetupDebugEnviromentVariable()
+        private void SetupDebugEnvironmentVariable()
         {
             var debug = Environment.GetEnvironmentVariable("DEBUG");
             if (debug != null)

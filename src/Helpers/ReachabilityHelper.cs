@@ -12,7 +12,7 @@ namespace Lantetia.Helpers
 
         public static void Start()
         {
-            NetworkChange.NetworkAvailabilityChanged += OnNetworkChangeOnNetworkAvailabilityChanged;
+            NetworkChange.NetworkAvailabilityChanged += NetworkChange_NetworkAvailabilityChanged;
             Reachability = ReachabilityFromBool(NetworkInterface.GetIsNetworkAvailable());
         }
 
@@ -22,7 +22,7 @@ namespace Lantetia.Helpers
             return isNetworkAvailable ? Reachability.Wifi : Reachability.Offline;
         }
 
-        private static void OnNetworkChangeOnNetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs args)
+        private static void NetworkChange_NetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs args)
         {
             Reachability = ReachabilityFromBool(args.IsAvailable);
             LogHelper.Info("reachability changed", new { reachability = Reachability });

@@ -502,7 +502,7 @@ namespace Lantetia.UI
                            {
                                Dock = DockStyle.Fill
                            };
-            _webView.PropertyChanged += Core_PropertyChanged;
+            _webView.PropertyChanged += webView_PropertyChanged;
             _webView.LoadHandler = this;
             Controls.Add(_webView);
 
@@ -513,7 +513,7 @@ namespace Lantetia.UI
             retryTimer.Start();
         }
 
-        private void Core_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void webView_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // This runs whenever a load finishes, including the offline page, because each load
             // starts a new document that needs the visibility, network and scale state again.

@@ -20,7 +20,7 @@ namespace Lantetia.Tests
             var args = typeof(NetworkAvailabilityEventArgs)
                 .GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(bool) }, null)
                 .Invoke(new object[] { available });
-            Call(typeof(ReachabilityHelper), "OnNetworkChangeOnNetworkAvailabilityChanged", null, args);
+            Call(typeof(ReachabilityHelper), "NetworkChange_NetworkAvailabilityChanged", null, args);
         }
 
         private static string Proxy(string http, string https)

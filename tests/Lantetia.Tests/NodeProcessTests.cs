@@ -77,10 +77,10 @@ namespace Lantetia.Tests
             Environment.SetEnvironmentVariable("LANTETIA_PROXY", "[{\"url\":\"http://set.test:1\"}]");
             try
             {
-                Call(node, "SetupEnviromentVariables");
+                Call(node, "SetupEnvironmentVariables");
                 Assert.Equal("[{\"url\":\"http://set.test:1\"}]", ((Process) Get(node, "_process")).StartInfo.EnvironmentVariables["LANTETIA_PROXY"]);
                 Environment.SetEnvironmentVariable("LANTETIA_PROXY", null);
-                Call(node, "SetupEnviromentVariables");
+                Call(node, "SetupEnvironmentVariables");
                 Assert.Contains("http://proxy.test:3128", ((Process) Get(node, "_process")).StartInfo.EnvironmentVariables["LANTETIA_PROXY"]);
             }
             finally
