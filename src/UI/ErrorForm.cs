@@ -24,14 +24,14 @@ namespace Lantetia.UI
         /// </summary>
         private static bool _reported;
         private System.ComponentModel.IContainer components;
-        private Panel panel1;
+        private Panel buttonPanel;
         private Button closeButton;
-        private Splitter splitter1;
+        private Splitter splitter;
         private RichTextBox richTextBox;
-        private Panel panel2;
+        private Panel messagePanel;
         private PictureBox pictureBox;
-        private LinkLabel linkLabel1;
-        private Button button1;
+        private LinkLabel detailsLinkLabel;
+        private Button recoveryButton;
 
         public ErrorForm(Exception e)
         {
@@ -128,7 +128,7 @@ namespace Lantetia.UI
             pictureBox.Image = bm;
 
             closeButton.Font = _normal;
-            button1.Font = _normal;
+            recoveryButton.Font = _normal;
 
             // Hooked before any text is added, so the first appends already resize the form.
             richTextBox.ContentsResized += detailsBox_ContentsResized;
@@ -143,8 +143,8 @@ namespace Lantetia.UI
 
             AcceptButton = closeButton;
 
-            linkLabel1.LinkColor = Color.FromArgb(0, 101, 202);
-            linkLabel1.Font = _normal;
+            detailsLinkLabel.LinkColor = Color.FromArgb(0, 101, 202);
+            detailsLinkLabel.Font = _normal;
 
             CenterToScreen();
             BringToFront();
@@ -159,7 +159,7 @@ namespace Lantetia.UI
             Height = Height + (e.NewRectangle.Height - richTextBox.Height);
         }
 
-        private void linkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
+        private void detailsLinkLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             AppendText(
                 richTextBox, Color.Gray, _normal,
@@ -168,11 +168,11 @@ namespace Lantetia.UI
 
             // Hidden so the details are appended only once; recentring follows because the height
             // changed.
-            linkLabel1.Hide();
+            detailsLinkLabel.Hide();
             CenterToScreen();
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void recoveryButton_Click(object sender, EventArgs e)
         {
             RegistryKey key = Registry.CurrentUser.CreateSubKey(
                 @"SOFTWARE\Lantetia\Lantetia", RegistryKeyPermissionCheck.ReadWriteSubTree);
@@ -205,53 +205,53 @@ namespace Lantetia.UI
 
         private void InitializeComponent()
         {
-            panel1 = new System.Windows.Forms.Panel();
-            button1 = new System.Windows.Forms.Button();
-            linkLabel1 = new System.Windows.Forms.LinkLabel();
+            buttonPanel = new System.Windows.Forms.Panel();
+            recoveryButton = new System.Windows.Forms.Button();
+            detailsLinkLabel = new System.Windows.Forms.LinkLabel();
             closeButton = new System.Windows.Forms.Button();
-            splitter1 = new System.Windows.Forms.Splitter();
+            splitter = new System.Windows.Forms.Splitter();
             richTextBox = new System.Windows.Forms.RichTextBox();
-            panel2 = new System.Windows.Forms.Panel();
+            messagePanel = new System.Windows.Forms.Panel();
             pictureBox = new System.Windows.Forms.PictureBox();
-            panel1.SuspendLayout();
-            panel2.SuspendLayout();
+            buttonPanel.SuspendLayout();
+            messagePanel.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(pictureBox)).BeginInit();
             SuspendLayout();
             // 
-            // panel1
+            // buttonPanel
             // 
-            panel1.BackColor = System.Drawing.SystemColors.Control;
-            panel1.Controls.Add(button1);
-            panel1.Controls.Add(linkLabel1);
-            panel1.Controls.Add(closeButton);
-            panel1.Dock = System.Windows.Forms.DockStyle.Bottom;
-            panel1.Location = new System.Drawing.Point(0, 143);
-            panel1.Name = "panel1";
-            panel1.Size = new System.Drawing.Size(435, 46);
-            panel1.TabIndex = 0;
+            buttonPanel.BackColor = System.Drawing.SystemColors.Control;
+            buttonPanel.Controls.Add(recoveryButton);
+            buttonPanel.Controls.Add(detailsLinkLabel);
+            buttonPanel.Controls.Add(closeButton);
+            buttonPanel.Dock = System.Windows.Forms.DockStyle.Bottom;
+            buttonPanel.Location = new System.Drawing.Point(0, 143);
+            buttonPanel.Name = "buttonPanel";
+            buttonPanel.Size = new System.Drawing.Size(435, 46);
+            buttonPanel.TabIndex = 0;
             // 
-            // button1
+            // recoveryButton
             // 
-            button1.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-            button1.Location = new System.Drawing.Point(215, 11);
-            button1.Name = "button1";
-            button1.Size = new System.Drawing.Size(127, 23);
-            button1.TabIndex = 2;
-            button1.Text = "Software Recovery";
-            button1.UseVisualStyleBackColor = true;
-            button1.Click += button1_Click;
+            recoveryButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+            recoveryButton.Location = new System.Drawing.Point(215, 11);
+            recoveryButton.Name = "recoveryButton";
+            recoveryButton.Size = new System.Drawing.Size(127, 23);
+            recoveryButton.TabIndex = 2;
+            recoveryButton.Text = "Software Recovery";
+            recoveryButton.UseVisualStyleBackColor = true;
+            recoveryButton.Click += recoveryButton_Click;
             // 
-            // linkLabel1
+            // detailsLinkLabel
             // 
-            linkLabel1.AutoSize = true;
-            linkLabel1.LinkColor = System.Drawing.Color.RoyalBlue;
-            linkLabel1.Location = new System.Drawing.Point(13, 16);
-            linkLabel1.Name = "linkLabel1";
-            linkLabel1.Size = new System.Drawing.Size(89, 13);
-            linkLabel1.TabIndex = 1;
-            linkLabel1.TabStop = true;
-            linkLabel1.Text = "Technical Details";
-            linkLabel1.LinkClicked += linkLabel1_LinkClicked;
+            detailsLinkLabel.AutoSize = true;
+            detailsLinkLabel.LinkColor = System.Drawing.Color.RoyalBlue;
+            detailsLinkLabel.Location = new System.Drawing.Point(13, 16);
+            detailsLinkLabel.Name = "detailsLinkLabel";
+            detailsLinkLabel.Size = new System.Drawing.Size(89, 13);
+            detailsLinkLabel.TabIndex = 1;
+            detailsLinkLabel.TabStop = true;
+            detailsLinkLabel.Text = "Technical Details";
+            detailsLinkLabel.LinkClicked += detailsLinkLabel_LinkClicked;
             // 
             // closeButton
             // 
@@ -264,16 +264,16 @@ namespace Lantetia.UI
             closeButton.UseVisualStyleBackColor = true;
             closeButton.Click += closeButton_Click;
             // 
-            // splitter1
+            // splitter
             // 
-            splitter1.BackColor = System.Drawing.SystemColors.ControlDark;
-            splitter1.Dock = System.Windows.Forms.DockStyle.Bottom;
-            splitter1.Enabled = false;
-            splitter1.Location = new System.Drawing.Point(0, 142);
-            splitter1.Name = "splitter1";
-            splitter1.Size = new System.Drawing.Size(435, 1);
-            splitter1.TabIndex = 1;
-            splitter1.TabStop = false;
+            splitter.BackColor = System.Drawing.SystemColors.ControlDark;
+            splitter.Dock = System.Windows.Forms.DockStyle.Bottom;
+            splitter.Enabled = false;
+            splitter.Location = new System.Drawing.Point(0, 142);
+            splitter.Name = "splitter";
+            splitter.Size = new System.Drawing.Size(435, 1);
+            splitter.TabIndex = 1;
+            splitter.TabStop = false;
             // 
             // richTextBox
             // 
@@ -291,19 +291,19 @@ namespace Lantetia.UI
             richTextBox.TabIndex = 2;
             richTextBox.Text = "";
             // 
-            // panel2
+            // messagePanel
             // 
-            panel2.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
+            messagePanel.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
                                                                     | System.Windows.Forms.AnchorStyles.Left)
                                                                    | System.Windows.Forms.AnchorStyles.Right)));
-            panel2.BackColor = System.Drawing.Color.White;
-            panel2.Controls.Add(pictureBox);
-            panel2.Controls.Add(richTextBox);
-            panel2.Location = new System.Drawing.Point(0, 0);
-            panel2.Name = "panel2";
-            panel2.Padding = new System.Windows.Forms.Padding(16);
-            panel2.Size = new System.Drawing.Size(435, 142);
-            panel2.TabIndex = 3;
+            messagePanel.BackColor = System.Drawing.Color.White;
+            messagePanel.Controls.Add(pictureBox);
+            messagePanel.Controls.Add(richTextBox);
+            messagePanel.Location = new System.Drawing.Point(0, 0);
+            messagePanel.Name = "messagePanel";
+            messagePanel.Padding = new System.Windows.Forms.Padding(16);
+            messagePanel.Size = new System.Drawing.Size(435, 142);
+            messagePanel.TabIndex = 3;
             // 
             // pictureBox
             // 
@@ -319,9 +319,9 @@ namespace Lantetia.UI
             AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
             AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
             ClientSize = new System.Drawing.Size(435, 189);
-            Controls.Add(splitter1);
-            Controls.Add(panel1);
-            Controls.Add(panel2);
+            Controls.Add(splitter);
+            Controls.Add(buttonPanel);
+            Controls.Add(messagePanel);
             FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
             MaximizeBox = false;
             MinimizeBox = false;
@@ -329,9 +329,9 @@ namespace Lantetia.UI
             ShowIcon = false;
             StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             Load += ErrorForm_Load;
-            panel1.ResumeLayout(false);
-            panel1.PerformLayout();
-            panel2.ResumeLayout(false);
+            buttonPanel.ResumeLayout(false);
+            buttonPanel.PerformLayout();
+            messagePanel.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)(pictureBox)).EndInit();
             ResumeLayout(false);
         }

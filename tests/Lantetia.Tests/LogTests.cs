@@ -71,11 +71,11 @@ namespace Lantetia.Tests
             var box = (RichTextBox) Get(form, "richTextBox");
             OnUi(form.Show);
             Assert.StartsWith("Lantetia encountered a problem and had to be closed.", OnUi(() => box.Text));
-            OnUi(() => Call(form, "linkLabel1_LinkClicked", null, null));
+            OnUi(() => Call(form, "detailsLinkLabel_LinkClicked", null, null));
             Assert.Contains("broken on purpose\n", OnUi(() => box.Text));
             Assert.Contains("CrashDialogReportsOnceShowsTheDetailsAndRecovers", OnUi(() => box.Text));
 
-            OnUi(((Button) Get(form, "button1")).PerformClick);
+            OnUi(((Button) Get(form, "recoveryButton")).PerformClick);
             Assert.True(OnUi(() => form.IsDisposed || !form.Visible));
             Assert.Equal("0.0.0", Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\Lantetia\Lantetia", "LastVersionExecuted", null));
             Registry.SetValue(@"HKEY_CURRENT_USER\SOFTWARE\Lantetia\Lantetia", "LastVersionExecuted", ConfigHelper.FullVersionString);
