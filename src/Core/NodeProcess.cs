@@ -351,11 +351,9 @@ namespace Lantetia.Core
             // start. An empty store yields an empty ca.pem.
             var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
             root.Open(OpenFlags.ReadOnly);
-            var count = 0;
             foreach (var cert in root.Certificates)
             {
                 WriteCertificate(cafile, cert);
-                count++;
             }
             File.WriteAllText(Path.Combine(_appDataLantetia, "ca.pem"), cafile.ToString());
         }

@@ -134,7 +134,7 @@ namespace Lantetia.Helpers
                 {
                     cur -= (char)13;
                 }
-                else if ((int)cur == 0)
+                else if (cur == 0)
                 {
                     break;
                 }

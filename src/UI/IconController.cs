@@ -388,9 +388,6 @@ namespace Lantetia.UI
 			Graphics g = Graphics.FromImage(output);
 			g.SmoothingMode = SmoothingMode.AntiAlias;
 			
-			ImageAttributes grey = new ImageAttributes();
-			grey.SetColorMatrix(new ColorMatrix { Matrix33 = 0.9f }, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
-
 			ImageAttributes glow = new ImageAttributes();
 			// The fourth diagonal entry scales alpha, so the hover image is blended over the
 			// normal image by the current glow opacity.
@@ -462,7 +459,6 @@ namespace Lantetia.UI
 
 			normalBrush.Dispose();
 			hoverBrush.Dispose();
-			grey.Dispose();
 			glow.Dispose();
 			gn.Dispose();
 			gh.Dispose();

@@ -306,7 +306,7 @@ namespace Lantetia.UI
             {
                 // 96 DPI is scale 1.0. For example, 144 DPI gives 1.5.
                 using (var graphics = CreateGraphics())
-                    return (double) graphics.DpiX/96.0;
+                    return graphics.DpiX/96.0;
             }
         }
 
