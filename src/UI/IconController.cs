@@ -444,10 +444,12 @@ namespace Lantetia.UI
 				
 					// Drawing the same overlay six times stacks its partly transparent pixels,
 					// making it stronger than a single draw.
-					for (int i = 0; i < 6; i++)
+					using (Icon icon = new Icon(Resources.warning_blue, new Size(size, size)))
 					{
-						using (Icon icon = new Icon(Resources.warning_blue, new Size(size, size)))
+						for (int i = 0; i < 6; i++)
+						{
 							g.DrawIcon(icon, new Rectangle(0, 0, size, size));
+						}
 					}
 
 					_notifyIcon.Icon = Icon.FromHandle(output.GetHicon());
